@@ -37,7 +37,7 @@ namespace TeldeVo
         protected override void OnStart(string[] args)
         {
             string appPath = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            string appDir = appPath.Remove(appPath.LastIndexOf(@"\"));
+            string appDir = appPath.Remove(appPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
             config = System.Xml.Linq.XElement.Load($@"{appDir}/Config.xml");
             MainAsync();
