@@ -171,6 +171,7 @@ namespace TeldeVo
 
         protected override void OnStop()
         {
+            EndMqttServerAsync().Wait();
         }
 
         [System.Diagnostics.DebuggerNonUserCode]
