@@ -1,6 +1,6 @@
-// Stand-in for MQTTnet's server (its 2.8 API), which no registry here serves for .NET Framework:
-// a small MQTT 3.1.1 broker over TCP, written from the protocol's specification, with only the
-// types and members that TeldeVo calls. Subscriptions are served at QoS 0.
+// Stand-in for MQTTnet's server (2.8 API), which no registry here serves for .NET Framework: a small
+// MQTT 3.1.1 broker over TCP from the protocol's specification, with only what TeldeVo calls.
+// Subscriptions are served at QoS 0.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -28,17 +28,16 @@ namespace MQTTnet.Diagnostics
 
     public class MqttNetLogMessage
     {
-        public DateTime Timestamp { get; set; }
-        public int ThreadId { get; set; }
-        public string Source { get; set; }
-        public MqttNetLogLevel Level { get; set; }
-        public string Message { get; set; }
-        public Exception Exception { get; set; }
+        public DateTime Timestamp;
+        public int ThreadId;
+        public string Source, Message;
+        public MqttNetLogLevel Level;
+        public Exception Exception;
     }
 
     public class MqttNetLogMessagePublishedEventArgs : EventArgs
     {
-        public MqttNetLogMessage TraceMessage { get; set; }
+        public MqttNetLogMessage TraceMessage;
     }
 
     public static class MqttNetGlobalLogger
@@ -56,10 +55,10 @@ namespace MQTTnet
 {
     public class MqttApplicationMessage
     {
-        public string Topic { get; set; }
-        public byte[] Payload { get; set; }
-        public MqttQualityOfServiceLevel QualityOfServiceLevel { get; set; }
-        public bool Retain { get; set; }
+        public string Topic;
+        public byte[] Payload;
+        public MqttQualityOfServiceLevel QualityOfServiceLevel;
+        public bool Retain;
     }
 
     public class MqttApplicationMessageBuilder
@@ -75,7 +74,7 @@ namespace MQTTnet
 
     public class TopicFilter
     {
-        public string Topic { get; set; }
+        public string Topic;
     }
 
     public class TopicFilterBuilder
@@ -89,8 +88,8 @@ namespace MQTTnet
 
     public class MqttApplicationMessageReceivedEventArgs : EventArgs
     {
-        public string ClientId { get; set; }
-        public MqttApplicationMessage ApplicationMessage { get; set; }
+        public string ClientId;
+        public MqttApplicationMessage ApplicationMessage;
     }
 
     public class MqttFactory
@@ -103,16 +102,14 @@ namespace MQTTnet.Server
 {
     public class MqttConnectionValidatorContext
     {
-        public string ClientId { get; set; }
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public MqttConnectReturnCode ReturnCode { get; set; }
+        public string ClientId, Username, Password;
+        public MqttConnectReturnCode ReturnCode;
     }
 
     public class MqttServerOptions
     {
         internal int Port = 1883, Backlog = 10;
-        public Action<MqttConnectionValidatorContext> ConnectionValidator { get; set; }
+        public Action<MqttConnectionValidatorContext> ConnectionValidator;
     }
 
     public class MqttServerOptionsBuilder
@@ -127,12 +124,12 @@ namespace MQTTnet.Server
 
     public class MqttClientConnectedEventArgs : EventArgs
     {
-        public string ClientId { get; set; }
+        public string ClientId;
     }
 
     public class MqttClientDisconnectedEventArgs : EventArgs
     {
-        public string ClientId { get; set; }
+        public string ClientId;
     }
 
     public interface IMqttServer
@@ -142,7 +139,7 @@ namespace MQTTnet.Server
         event EventHandler<MqttClientDisconnectedEventArgs> ClientDisconnected;
         Task StartAsync(MqttServerOptions options);
         Task StopAsync();
-        Task PublishAsync(MqttApplicationMessage applicationMessage);
+        Task PublishAsync(MqttApplicationMessage message);
         Task SubscribeAsync(string clientId, IList<TopicFilter> topicFilters);
     }
 
@@ -191,16 +188,16 @@ namespace MQTTnet.Server
             return Task.CompletedTask;
         }
 
-        public Task PublishAsync(MqttApplicationMessage applicationMessage)
+        public Task PublishAsync(MqttApplicationMessage message)
         {
-            if (applicationMessage.Retain)
+            if (message.Retain)
             {
-                if (applicationMessage.Payload.Length == 0) retained.TryRemove(applicationMessage.Topic, out _);
-                else retained[applicationMessage.Topic] = applicationMessage;
+                if (message.Payload.Length == 0) retained.TryRemove(message.Topic, out _);
+                else retained[message.Topic] = message;
             }
             Client[] receivers;
-            lock (clients) receivers = clients.Where(client => client.Filters.Any(filter => Matches(filter, applicationMessage.Topic))).ToArray();
-            foreach (var client in receivers) Send(client, PublishPacket(applicationMessage, false));
+            lock (clients) receivers = clients.Where(client => client.Filters.Any(filter => Matches(filter, message.Topic))).ToArray();
+            foreach (var client in receivers) Send(client, PublishPacket(message, false));
             return Task.CompletedTask;
         }
 
