@@ -197,7 +197,8 @@ namespace MQTTnet.Server
             }
             Client[] receivers;
             lock (clients) receivers = clients.Where(client => client.Filters.Any(filter => Matches(filter, message.Topic))).ToArray();
-            foreach (var client in receivers) Send(client, PublishPacket(message, false));
+            var packet = PublishPacket(message, false);
+            foreach (var client in receivers) Send(client, packet);
             return Task.CompletedTask;
         }
 
