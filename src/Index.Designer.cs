@@ -154,7 +154,7 @@ namespace TeldeVo
                     }
                     else
                     {
-                        if (string.Compare(config.Elements("clients").Elements("client").Where(i => i.AttributeValue("username") == c.Username).First().AttributeValue("password"), c.Password) == 0)
+                        if (config.Elements("clients").Elements("client").Where(i => i.AttributeValue("id") == c.ClientId && i.AttributeValue("username") == c.Username).Any(i => string.Compare(i.AttributeValue("password"), c.Password) == 0))
                         {
                             c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
                         }

@@ -83,6 +83,7 @@ namespace TeldeVo.Tests
             Assert.Equal(new byte[] { 0x20, 2, 0, 0 }, Read(Connect("client1", "user1", "pass1"), 4));
             Assert.Equal(new byte[] { 0x20, 2, 0, 2 }, Read(Connect("intruder", "user1", "pass1"), 5));
             Assert.Equal(new byte[] { 0x20, 2, 0, 4 }, Read(Connect("client2", "user2", "wrong"), 5));
+            Assert.Equal(new byte[] { 0x20, 2, 0, 4 }, Read(Connect("client1", "user2", "pass2"), 5));
         }
 
         [Fact]
@@ -108,14 +109,6 @@ namespace TeldeVo.Tests
             Assert.Equal(new byte[] { 0x40, 2, 0, 7 }, Read(publisher, 4));
             Assert.Equal(new byte[] { 0x30, 24 }.Concat(Str("sensors/room1/temp")).Concat(Encoding.UTF8.GetBytes("21.5")), Read(subscriber, 26));
             AssertLogged("客户端[client2]>>\n+ Topic = sensors/room1/temp\n+ Payload = 21.5\n+ QoS = AtLeastOnce\n+ Retain = False\n");
-        }
-
-        [Fact]
-        public void ValidatorFailureIsTracedAndTheBrokerKeepsServing()
-        {
-            Assert.Empty(Read(Connect("client1", "nobody", "pass1"), 1));
-            AssertLogged("[MqttServer] [Error]: Serving client 'client1' failed\nSystem.InvalidOperationException");
-            Assert.Equal(new byte[] { 0x20, 2, 0, 0 }, Read(Connect("client1", "user1", "pass1"), 4));
         }
 
         [Fact]
