@@ -40,10 +40,10 @@ namespace TeldeVo
             string appDir = appPath.Remove(appPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar));
 
             config = System.Xml.Linq.XElement.Load($@"{appDir}/Config.xml");
-            MainAsync();
+            MainAsync().Wait();
         }
         //入口
-        public async void MainAsync()
+        public async System.Threading.Tasks.Task MainAsync()
         {
             //如果服务器为空则重新注册/初始化服务
             if (mqttServer == null)
