@@ -119,7 +119,7 @@ namespace TeldeVo
             await mqttServer.PublishAsync(applicationMessage);
         }
         //订阅
-        private async System.Threading.Tasks.Task Subscribe(string topic)
+        private async System.Threading.Tasks.Task Subscribe(string clientId, string topic)
         {
             if (string.IsNullOrEmpty(topic))
             {
@@ -128,7 +128,7 @@ namespace TeldeVo
             }
             var topicFilters = new System.Collections.Generic.List<MQTTnet.TopicFilter> { new MQTTnet.TopicFilterBuilder().WithTopic(topic).WithAtMostOnceQoS().Build() };
 
-            await mqttServer.SubscribeAsync(topic,(System.Collections.Generic.IList<MQTTnet.TopicFilter>)topicFilters);
+            await mqttServer.SubscribeAsync(clientId,(System.Collections.Generic.IList<MQTTnet.TopicFilter>)topicFilters);
             System.Diagnostics.Debug.WriteLine($"已订阅[{topic}]主题{System.Environment.NewLine}");
         }
 
