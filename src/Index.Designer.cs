@@ -128,7 +128,7 @@ namespace TeldeVo
             }
             var topicFilters = new System.Collections.Generic.List<MQTTnet.TopicFilter> { new MQTTnet.TopicFilterBuilder().WithTopic(topic).WithAtMostOnceQoS().Build() };
 
-            await mqttServer.SubscribeAsync(clientId,(System.Collections.Generic.IList<MQTTnet.TopicFilter>)topicFilters);
+            await mqttServer.SubscribeAsync(clientId, topicFilters);
             System.Diagnostics.Debug.WriteLine($"已订阅[{topic}]主题{System.Environment.NewLine}");
         }
 
