@@ -146,26 +146,22 @@ namespace TeldeVo
 
         private System.Action<MQTTnet.Server.MqttConnectionValidatorContext> ValidatingMqttClients()
         {
-            MQTTnet.Server.MqttServerOptions options = new MQTTnet.Server.MqttServerOptions()
-            {
-                ConnectionValidator = c => { if (config.Elements("clients").Elements("client").Select(i => i.AttributeValue("id")).Contains(c.ClientId) == false)
+            return c => { if (config.Elements("clients").Elements("client").Select(i => i.AttributeValue("id")).Contains(c.ClientId) == false)
+                {
+                    c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedIdentifierRejected;
+                }
+                else
+                {
+                    if (config.Elements("clients").Elements("client").Where(i => i.AttributeValue("id") == c.ClientId && i.AttributeValue("username") == c.Username).Any(i => string.Compare(i.AttributeValue("password"), c.Password) == 0))
                     {
-                        c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedIdentifierRejected;
+                        c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
                     }
                     else
                     {
-                        if (config.Elements("clients").Elements("client").Where(i => i.AttributeValue("id") == c.ClientId && i.AttributeValue("username") == c.Username).Any(i => string.Compare(i.AttributeValue("password"), c.Password) == 0))
-                        {
-                            c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionAccepted;
-                        }
-                        else
-                        {
-                            c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedBadUsernameOrPassword;
-                        }
+                        c.ReturnCode = MQTTnet.Protocol.MqttConnectReturnCode.ConnectionRefusedBadUsernameOrPassword;
                     }
                 }
             };
-            return options.ConnectionValidator;
         }
 
 
